@@ -4,11 +4,19 @@ namespace PCGCAgent.Stubs;
 internal static class LinuxFiles
 {
     /// <summary>
-    /// A file's text, trimmed, or null where the machine lacks the file.
+    /// A file's text, trimmed, or null where the machine lacks the file or can't read it (as some
+    /// sensors refuse to).
     /// </summary>
     public static string? ReadText(string path)
     {
-        return File.Exists(path) ? File.ReadAllText(path).Trim() : null;
+        try
+        {
+            return File.ReadAllText(path).Trim();
+        }
+        catch (IOException)
+        {
+            return null;
+        }
     }
 
     /// <summary>

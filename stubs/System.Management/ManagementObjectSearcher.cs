@@ -93,7 +93,7 @@ public class ManagementObjectSearcher : IDisposable
             }
 
             var vendor = PciVendors.TryGetValue(vendorId, out var known) ? known : null;
-            var driver = File.ReadLines(Path.Combine(device, "uevent")).FirstOrDefault(line => line.StartsWith("DRIVER="))?.Substring("DRIVER=".Length);
+            var driver = LinuxFiles.ReadText(Path.Combine(device, "uevent"))?.Split('\n').FirstOrDefault(line => line.StartsWith("DRIVER="))?.Substring("DRIVER=".Length);
             var vram = LinuxFiles.ReadText(Path.Combine(device, "mem_info_vram_total"));
             yield return new Dictionary<string, object?>
             {
@@ -108,7 +108,7 @@ public class ManagementObjectSearcher : IDisposable
     {
         var memory = File.ReadLines("/proc/meminfo").Select(line => line.Split(new[] { ':' }, 2))
             .ToDictionary(parts => parts[0], parts => (object?)long.Parse(parts[1].Trim().Split(' ')[0]));
-        var release = File.ReadLines("/etc/os-release").Select(line => line.Split(new[] { '=' }, 2)).Where(parts => parts.Length == 2)
+        var release = (LinuxFiles.ReadText("/etc/os-release") ?? "").Split('\n').Select(line => line.Split(new[] { '=' }, 2)).Where(parts => parts.Length == 2)
             .ToDictionary(parts => parts[0], parts => parts[1].Trim('"'));
         return new Dictionary<string, object?>
         {
