@@ -45,19 +45,19 @@ public class Computer
 
     public void Open()
     {
-        var chips = Directory.Exists(HwmonRoot) ? Directory.GetDirectories(HwmonRoot) : new string[0];
+        var chips = (Directory.Exists(HwmonRoot) ? Directory.GetDirectories(HwmonRoot) : new string[0])
+            .ToDictionary(chip => chip, chip => LinuxFiles.ReadText(Path.Combine(chip, "name")) ?? "");
         if (IsCpuEnabled)
         {
-            var cpuChips = chips.Where(chip => CpuChips.Contains(ChipName(chip))).ToArray();
+            var cpuChips = chips.Where(chip => CpuChips.Contains(chip.Value)).Select(chip => chip.Key).ToArray();
             var load = new CpuLoad();
             var cpuInfo = LinuxFiles.CpuInfo().FirstOrDefault();
             Hardware.Add(new LinuxHardware(HardwareType.Cpu, cpuInfo != null && cpuInfo.TryGetValue("model name", out var modelName) ? modelName : "",
                 () => new[] { load.Read() }.Concat(CoreClocks()).Concat(cpuChips.SelectMany(Temperatures))));
         }
 
-        foreach (var chip in chips)
+        foreach (var (chip, name) in chips.Select(chip => (chip.Key, chip.Value)))
         {
-            var name = ChipName(chip);
             var isGpu = GpuChips.TryGetValue(name, out var gpuType);
             if (isGpu ? IsGpuEnabled : IsMotherboardEnabled && !CpuChips.Contains(name))
             {
@@ -69,11 +69,6 @@ public class Computer
     public void Close()
     {
         Hardware.Clear();
-    }
-
-    private static string ChipName(string chip)
-    {
-        return LinuxFiles.ReadText(Path.Combine(chip, "name")) ?? "";
     }
 
     private static IEnumerable<ISensor> CoreClocks()
