@@ -68,7 +68,8 @@ internal sealed class HardwareReader : IDisposable
             // and threads of one socket are reported. Any WMI failure leaves the defaults and
             // falls through to the sensors.
             using var searcher = new ManagementObjectSearcher("SELECT Name,NumberOfCores,NumberOfLogicalProcessors,MaxClockSpeed FROM Win32_Processor");
-            foreach (ManagementObject row in searcher.Get())
+            using var rows = searcher.Get();
+            foreach (ManagementObject row in rows)
             {
                 cpu.Name = Convert.ToString(row["Name"])?.Trim() ?? cpu.Name;
                 cpu.Cores = ToInt(row["NumberOfCores"]);
@@ -120,7 +121,8 @@ internal sealed class HardwareReader : IDisposable
         try
         {
             using var searcher = new ManagementObjectSearcher("SELECT Name,AdapterRAM,AdapterCompatibility FROM Win32_VideoController");
-            foreach (ManagementObject row in searcher.Get())
+            using var rows = searcher.Get();
+            foreach (ManagementObject row in rows)
             {
                 var name = Convert.ToString(row["Name"])?.Trim();
                 if (string.IsNullOrWhiteSpace(name))
@@ -132,7 +134,7 @@ internal sealed class HardwareReader : IDisposable
                 {
                     Name = name,
                     Vendor = Convert.ToString(row["AdapterCompatibility"]) ?? "",
-                    VramGB = BytesToGB(row["AdapterRAM"])
+                    VramGB = BytesToGB(ReadAdapterMemory(name) ?? row["AdapterRAM"])
                 });
             }
         }
@@ -168,7 +170,8 @@ internal sealed class HardwareReader : IDisposable
         try
         {
             using var searcher = new ManagementObjectSearcher("SELECT TotalVisibleMemorySize,FreePhysicalMemory FROM Win32_OperatingSystem");
-            foreach (ManagementObject row in searcher.Get())
+            using var rows = searcher.Get();
+            foreach (ManagementObject row in rows)
             {
                 var total = ToDouble(row["TotalVisibleMemorySize"]) ?? 0;
                 var free = ToDouble(row["FreePhysicalMemory"]) ?? 0;
@@ -195,7 +198,8 @@ internal sealed class HardwareReader : IDisposable
         try
         {
             using var searcher = new ManagementObjectSearcher("SELECT Caption,Version,OSArchitecture,BuildNumber FROM Win32_OperatingSystem");
-            foreach (ManagementObject row in searcher.Get())
+            using var rows = searcher.Get();
+            foreach (ManagementObject row in rows)
             {
                 info.Caption = Convert.ToString(row["Caption"])?.Trim() ?? info.Caption;
                 info.Version = Convert.ToString(row["Version"]) ?? "";
@@ -219,7 +223,8 @@ internal sealed class HardwareReader : IDisposable
             var physicalVolumes = ReadPhysicalVolumeNames();
             // DriveType 3 means local fixed disks.
             using var searcher = new ManagementObjectSearcher("SELECT Name,FileSystem,Size,FreeSpace FROM Win32_LogicalDisk WHERE DriveType = 3");
-            foreach (ManagementObject row in searcher.Get())
+            using var rows = searcher.Get();
+            foreach (ManagementObject row in rows)
             {
                 var name = Convert.ToString(row["Name"]) ?? "";
                 // Drives that map to no physical partition are skipped. When the mapping query
@@ -245,13 +250,39 @@ internal sealed class HardwareReader : IDisposable
         return disks;
     }
 
+    /// <summary>
+    /// AdapterRAM is a 32-bit field that tops out near 4 GB, so the 64-bit size that the display
+    /// driver records under its class key, found by the adapter's name, is taken where there is one.
+    /// </summary>
+    private static object? ReadAdapterMemory(string? name)
+    {
+        try
+        {
+            using var adapters = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}");
+            foreach (var key in adapters?.GetSubKeyNames() ?? new string[0])
+            {
+                using var adapter = adapters!.OpenSubKey(key);
+                if (string.Equals(Convert.ToString(adapter?.GetValue("DriverDesc")), name, StringComparison.OrdinalIgnoreCase))
+                {
+                    return adapter!.GetValue("HardwareInformation.qwMemorySize");
+                }
+            }
+        }
+        catch
+        {
+        }
+
+        return null;
+    }
+
     private static HashSet<string> ReadPhysicalVolumeNames()
     {
         var volumes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         try
         {
             using var searcher = new ManagementObjectSearcher("SELECT Dependent FROM Win32_LogicalDiskToPartition");
-            foreach (ManagementObject row in searcher.Get())
+            using var rows = searcher.Get();
+            foreach (ManagementObject row in rows)
             {
                 var dependent = Convert.ToString(row["Dependent"]) ?? "";
                 // Takes the drive letter, such as "C:", from the Dependent reference path of the

@@ -21,6 +21,20 @@ public class ManagementObject
     public object? this[string propertyName] => _properties.TryGetValue(propertyName, out var value) ? value : null;
 }
 
+/// <summary>
+/// The rows of one query; the replacement holds nothing to release.
+/// </summary>
+public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+{
+    internal ManagementObjectCollection(IEnumerable<ManagementObject> rows) : base(rows)
+    {
+    }
+
+    public void Dispose()
+    {
+    }
+}
+
 public class ManagementObjectSearcher : IDisposable
 {
     private static readonly Regex Wql = new(@"^\s*SELECT\s+.+?\s+FROM\s+(?<class>\w+)(\s+WHERE\s+(?<property>\w+)\s*=\s*(?<value>.+?))?\s*$", RegexOptions.IgnoreCase);
@@ -38,7 +52,7 @@ public class ManagementObjectSearcher : IDisposable
         _query = queryString;
     }
 
-    public IEnumerable<ManagementObject> Get()
+    public ManagementObjectCollection Get()
     {
         var match = Wql.Match(_query);
         if (!match.Success)
@@ -56,9 +70,8 @@ public class ManagementObjectSearcher : IDisposable
         };
         var property = match.Groups["property"];
         var wanted = match.Groups["value"].Value.Trim('\'', '"');
-        return rows.Select(row => new ManagementObject(row))
-            .Where(row => !property.Success || string.Equals(Convert.ToString(row[property.Value]), wanted, StringComparison.OrdinalIgnoreCase))
-            .ToList();
+        return new ManagementObjectCollection(rows.Select(row => new ManagementObject(row))
+            .Where(row => !property.Success || string.Equals(Convert.ToString(row[property.Value]), wanted, StringComparison.OrdinalIgnoreCase)));
     }
 
     public void Dispose()
