@@ -10,7 +10,7 @@ internal sealed class HardwareSnapshot
     /// <summary>
     /// Should match the version reported by /health.
     /// </summary>
-    public string AgentVersion { get; set; } = "0.1.5";
+    public string AgentVersion { get; set; } = AgentConfig.Version;
     public CpuInfo Cpu { get; set; } = new();
     public List<GpuInfo> Gpus { get; set; } = new();
     public MemoryInfo Memory { get; set; } = new();

@@ -18,7 +18,7 @@ internal sealed class LocalAgentServer : IDisposable
     public LocalAgentServer(Func<HardwareSnapshot> snapshotFactory)
     {
         _snapshotFactory = snapshotFactory;
-        _listener.Prefixes.Add($"http://127.0.0.1:{47831}/");
+        _listener.Prefixes.Add($"http://127.0.0.1:{AgentConfig.LocalPort}/");
     }
 
     public void Start()
@@ -75,8 +75,8 @@ internal sealed class LocalAgentServer : IDisposable
             WriteJson(context.Response, new
             {
                 ok = true,
-                version = "0.1.5",
-                port = 47831
+                version = AgentConfig.Version,
+                port = AgentConfig.LocalPort
             });
             return;
         }
