@@ -82,7 +82,7 @@ internal sealed class HardwareReader : IDisposable
         {
         }
 
-        foreach (var hardware in _computer.Hardware.Where(h => h.HardwareType == LibreHardwareMonitor.Hardware.HardwareType.Cpu))
+        foreach (var hardware in _computer.Hardware.Where(h => h.HardwareType == HardwareType.Cpu))
         {
             UpdateHardware(hardware);
             // "No especificado" is the CpuInfo default, so this test means WMI gave no name.
@@ -142,7 +142,7 @@ internal sealed class HardwareReader : IDisposable
         {
         }
 
-        foreach (var hardware in _computer.Hardware.Where(h => h.HardwareType == LibreHardwareMonitor.Hardware.HardwareType.GpuNvidia || h.HardwareType == LibreHardwareMonitor.Hardware.HardwareType.GpuAmd || h.HardwareType == LibreHardwareMonitor.Hardware.HardwareType.GpuIntel))
+        foreach (var hardware in _computer.Hardware.Where(h => h.HardwareType == HardwareType.GpuNvidia || h.HardwareType == HardwareType.GpuAmd || h.HardwareType == HardwareType.GpuIntel))
         {
             UpdateHardware(hardware);
             // Matching is by substring both ways, ignoring case, because WMI and the sensor
