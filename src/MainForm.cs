@@ -195,7 +195,7 @@ internal sealed class MainForm : Form
         _webView?.Dispose();
         _webView = null;
 
-        var panel = new Label
+        var messageLabel = new Label
         {
             Dock = DockStyle.Fill,
             BackColor = Color.FromArgb(8, 11, 20),
@@ -204,8 +204,8 @@ internal sealed class MainForm : Form
             Font = new Font("Segoe UI", 12, FontStyle.Regular),
             Text = "PCGC Agent sigue activo en segundo plano.\r\n\r\nNo se pudo abrir la vista integrada en este momento.\r\nCierra esta ventana y vuelve a abrirla desde el icono de la bandeja."
         };
-        Controls.Add(panel);
-        panel.BringToFront();
+        Controls.Add(messageLabel);
+        messageLabel.BringToFront();
     }
 
     private async Task RefreshHardwareAsync()
